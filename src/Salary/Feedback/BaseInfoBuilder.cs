@@ -1,0 +1,322 @@
+using System;
+using System.Data;
+using System.Collections;
+using System.Text;
+using Salary.Common.DataSqlHelper;
+using Salary.Common.Field;
+using Fetch.Common;
+using Microsoft.ApplicationBlocks.UIProcess;
+using Salary.Common.Context;
+using Salary.DataAccess;
+using Salary;
+
+namespace Salary.Feedback
+{
+	/// <summary>
+	/// 生成 反馈结构的示例数据
+	/// </summary>
+	public class BaseInfoBuilder
+	{
+		private DataSet baseinfo;
+		public DataSet BaseInfo
+		{
+			get{return baseinfo;}
+		}
+		public DataTable DeptInfo
+		{
+			get{return baseinfo.Tables["DeptInfo"];}
+		}
+		public DataTable SecInfo
+		{
+			get{return baseinfo.Tables["SecInfo"];}
+		}
+		public DataTable EmpInfo
+		{
+			get{return baseinfo.Tables["EmpInfo"];}
+		}
+
+		/// <summary>
+		/// Column lists come from the frame's DeptItem, SecItem and EmpItem rows. The last DeptItem
+		/// name is taken as the feedback time field, which is filled with the period date instead
+		/// of a queried value.
+		/// </summary>
+		public BaseInfoBuilder(Salary.Feedback.DataAccess.FeedbackFrame frame,Context context)
+		{
+			this.context=context;
+
+			LastFeedbackTimeDataField=frame.DeptItem[frame.DeptItem.Count-1].Name;
+
+			string[] deptFields=new string[frame.DeptItem.Rows.Count];
+			string[] secFields=new string[frame.SecItem.Rows.Count];
+			string[] empFields=new string[frame.EmpItem.Rows.Count];
+
+			baseinfo=new DataSet();
+			//部门列表
+			DataTable t=baseinfo.Tables.Add("DeptInfo");
+			for(int i=0;i<deptFields.Length;i++)
+			{
+				DataField df=new DataField(frame.DeptItem[i].Name,"");
+				t.Columns.Add(frame.DeptItem[i].Name,df.DataType.Type);
+				deptFields[i]=frame.DeptItem[i].Name;
+			}
+			// "stat" is always added last. Every row builder below writes the status at
+			// Columns.Count-1 and copies the fields before it by name.
+			t.Columns.Add("stat",typeof(string));
+			t.PrimaryKey=new DataColumn[]{t.Columns["dept_id"]};
+			//机构列表
+			t=baseinfo.Tables.Add("SecInfo");
+			for(int i=0;i<secFields.Length;i++)
+			{
+				DataField df=new DataField(frame.SecItem[i].Name,"");
+				t.Columns.Add(frame.SecItem[i].Name,df.DataType.Type);
+				secFields[i]=frame.SecItem[i].Name;
+			}
+			t.Columns.Add("stat",typeof(string));
+			t.PrimaryKey=new DataColumn[]{t.Columns["dept_id"],t.Columns["sec_id"]};
+			//职工列表
+			t=baseinfo.Tables.Add("EmpInfo");
+			for(int i=0;i<empFields.Length;i++)
+			{
+				DataField df=new DataField(frame.EmpItem[i].Name,"");
+				t.Columns.Add(frame.EmpItem[i].Name,df.DataType.Type);
+				empFields[i]=frame.EmpItem[i].Name;
+			}
+			t.Columns.Add("stat",typeof(string));
+			// Employees are keyed by name and three code fields, not by emp_id. Two rows for the
+			// same person can clash only through these four values.
+			t.PrimaryKey=new DataColumn[]{t.Columns["emp_name"],t.Columns["dfc00"],t.Columns["efc05"],t.Columns["efc02"]};
+			//查询项
+			deptselect=string.Join(",",deptFields);
+			secselect=string.Join(",",secFields);
+			empselect=string.Join(",",empFields);
+			// Department fields are added to the section and employee selects, and section fields
+			// to the employee select. That way a missing parent row can be built from the child's
+			// own query result.
+			foreach(string f in deptFields)
+			{
+				if(secselect.IndexOf(f)<0)
+					secselect+=","+f;
+				if(empselect.IndexOf(f)<0)
+					empselect+=","+f;
+			}
+			foreach(string f in secFields)
+				if(empselect.IndexOf(f)<0)
+					empselect+=","+f;
+		}
+		private string deptselect=" ";
+		private string LastFeedbackTimeDataField;
+
+		public void AddDept(DateTime DataTime,int[] ObjIDs,string stat,RuntimeInfo info)
+		{
+			Add(DataTime,"department",ObjIDs,stat,info);
+		}
+		public void AddSec(DateTime DataTime,int[] ObjIDs,string stat,RuntimeInfo info)
+		{
+			Add(DataTime,"section",ObjIDs,stat,info);
+		}
+		private string secselect=" ";
+
+		/// <summary>
+		/// IDs already present in EmpInfo are skipped. The rest are queried in batches of 300 to
+		/// keep the IN list bounded. For example, 650 new IDs give calls of 300, 300 and 50.
+		/// </summary>
+		public void AddEmp(DateTime DataTime,int[] ObjIDs,string stat,RuntimeInfo info)
+		{
+			DataTable ti=baseinfo.Tables["EmpInfo"];
+			ArrayList ll=new ArrayList();
+			for(int i=0;i<ObjIDs.Length;i++)
+				if(ti.Select("emp_id="+ObjIDs[i]).Length==0)
+				{
+					ll.Add(ObjIDs[i]);
+			
+					if(ll.Count==300)
+					{
+						Add(DataTime,"employee",(int[])ll.ToArray(typeof(int)),stat,info);
+						ll.Clear();
+					}
+				}
+			if(ll.Count>0)
+			{
+				Add(DataTime,"employee",(int[])ll.ToArray(typeof(int)),stat,info);
+			}
+		}
+		private string empselect=" ";
+
+		private Context context;
+
+		/// <summary>
+		/// The query covers the whole month of DataTime. An empty ID list returns before any query
+		/// is run.
+		/// </summary>
+		public void Add(DateTime DataTime,string ObjType,int[] ObjIDs,string stat,RuntimeInfo info)
+		{
+			if(ObjIDs.Length==0)return;
+			TableClause sc=new TableClause();
+			RuntimeInfo t=info.Clone();
+			t.Time.FromDate=DataTime;
+			t.Time.ToDate=PowerTools.LastDayOfMonth(DataTime);
+			string s="";
+			StringBuilder suffix=new StringBuilder();
+			switch(ObjType)
+			{
+				case "department":
+					s=deptselect;
+					// The leading 0 keeps the IN list well formed, and real IDs follow it after
+					// commas.
+					suffix.Append(" and dept_id in (0");
+					break;
+				case "section":
+					s=secselect;
+					// Sections are matched on one number built from both keys. For example, dept
+					// 12 and sec 3 give 12003, which assumes sec_id stays below 1000.
+					suffix.Append(" and dept_id * 1000 + sec_id in (0");
+					break;
+				case "employee":
+					s=empselect;
+					suffix.Append(" and emp_id in (0");
+					break;
+			}
+			for(int i=0;i<ObjIDs.Length;i++)
+				suffix.Append(","+ObjIDs[i].ToString());
+			suffix.Append(") ");
+			// bgn_date is selected only so the results can be ordered newest first.
+			s+=" ,bgn_date";
+			sc.AddTable(s);
+			
+			string sqlString="Select distinct "+s+" From "+sc.FromTableString(t.Time,context);
+
+			WhereBuilder wb=new WhereBuilder();
+			wb.AddAnd(sc.BuildRelationSql());
+			wb.AddAnd(sc.BuildTimeSql(t.Time,context));
+			wb.AddAnd(sc.BuildVersionSql(t.Time,context));
+			sqlString+=wb.EndString();
+			sqlString+=suffix.ToString();
+
+			sqlString+=" order by bgn_date desc";
+
+			sqlString=sc.AttechFieldPrefix(sqlString);
+			DataSet res=new DataSet();
+			IDbCommand cmd=context.GetCommand();
+			cmd.CommandText=sqlString;
+			int resValue=context.db.Fill(cmd,res);
+
+			switch(ObjType)
+			{
+				case "department":
+					DataTable deptTable=baseinfo.Tables["DeptInfo"];
+					foreach(DataRow dr in res.Tables[0].Rows)
+					{
+						// An existing department row is replaced, so the last result row read for
+						// a dept_id is the one kept.
+						DataRow[] drs=deptTable.Select("dept_id="+dr["dept_id"]);
+						if(drs.Length>0)
+							deptTable.Rows.Remove(drs[0]);
+						object[] aa=new object[deptTable.Columns.Count];
+						for(int i=0;i<deptTable.Columns.Count-1;i++)
+							if(deptTable.Columns[i].ColumnName=="dud02")
+								aa[i]=DataTime;
+							else
+								aa[i]=dr[deptTable.Columns[i].ColumnName];
+						aa[deptTable.Columns.Count-1]=stat;
+						deptTable.Rows.Add(aa);
+					}
+					break;
+				case "section":
+					DataTable secTable=baseinfo.Tables["SecInfo"];
+					foreach(DataRow dr in res.Tables[0].Rows)
+					{
+						// A department missing for this section is added with an empty status, so
+						// it shows as a parent only and not as a requested record.
+						DataRow[] drs=baseinfo.Tables["DeptInfo"].Select("dept_id="+dr["dept_id"]);
+						if(drs.Length==0)
+						{
+							object[] aa=new object[baseinfo.Tables["DeptInfo"].Columns.Count];
+							for(int i=0;i<baseinfo.Tables["DeptInfo"].Columns.Count-1;i++)
+								if(baseinfo.Tables["DeptInfo"].Columns[i].ColumnName!=LastFeedbackTimeDataField)
+									aa[i]=dr[baseinfo.Tables["DeptInfo"].Columns[i].ColumnName];
+								else
+									aa[i]=DataTime;
+							aa[baseinfo.Tables["DeptInfo"].Columns.Count-1]="";
+							baseinfo.Tables["DeptInfo"].Rows.Add(aa);
+						}
+						// A section already present is kept as is. With newest-first order, this
+						// keeps the newest section row.
+						if(secTable.Select("sec_id="+dr["sec_id"]+" and dept_id ='"+dr["dept_id"]+"'").Length>0)
+							continue;
+						object[] aaa=new object[secTable.Columns.Count];
+						for(int i=0;i<secTable.Columns.Count-1;i++)
+							aaa[i]=dr[secTable.Columns[i].ColumnName];
+						aaa[secTable.Columns.Count-1]=stat;
+						secTable.Rows.Add(aaa);
+					}
+					break;
+				case "employee":
+					DataTable empTable=baseinfo.Tables["EmpInfo"];
+					foreach(DataRow dr in res.Tables[0].Rows)
+					{
+						DataRow[] drs=baseinfo.Tables["DeptInfo"].Select("dept_id="+dr["dept_id"]);
+						if(drs.Length==0)
+						{
+							object[] aa=new object[baseinfo.Tables["DeptInfo"].Columns.Count];
+							for(int i=0;i<baseinfo.Tables["DeptInfo"].Columns.Count-1;i++)
+								if(baseinfo.Tables["DeptInfo"].Columns[i].ColumnName!=LastFeedbackTimeDataField)
+									aa[i]=dr[baseinfo.Tables["DeptInfo"].Columns[i].ColumnName];
+								else
+									aa[i]=DataTime;
+							aa[baseinfo.Tables["DeptInfo"].Columns.Count-1]="";
+							baseinfo.Tables["DeptInfo"].Rows.Add(aa);
+						}
+						drs=baseinfo.Tables["SecInfo"].Select("dept_id="+dr["dept_id"]+" and sec_id="+dr["sec_id"]);
+						if(drs.Length==0)
+						{
+							object[] aa=new object[baseinfo.Tables["SecInfo"].Columns.Count];
+							for(int i=0;i<baseinfo.Tables["SecInfo"].Columns.Count-1;i++)
+								aa[i]=dr[baseinfo.Tables["SecInfo"].Columns[i].ColumnName];
+							aa[baseinfo.Tables["SecInfo"].Columns.Count-1]="";
+							baseinfo.Tables["SecInfo"].Rows.Add(aa);
+						}
+						// An employee already present keeps its row. Only the status is raised
+						// when the call is 增加 or 全信息.
+						drs=empTable.Select("emp_id="+dr["emp_id"]);
+						if(drs.Length>0)
+						{
+							if(stat=="增加" || stat=="全信息")
+								drs[0][empTable.Columns.Count-1]=stat;
+							continue;
+						}
+						object[] aaa=new object[empTable.Columns.Count];
+						string empName="";
+						for(int i=0;i<empTable.Columns.Count-1;i++)
+						{
+							string field=empTable.Columns[i].ColumnName;
+							object value=dr[field];
+							if(string.Compare(field,"emp_name",true)==0)
+							{
+								// Spaces are removed from the name before it is stored and
+								// compared, so names that differ only in spacing clash.
+								value=((string)value).Replace(" ","");
+								empName=value.ToString();
+							}
+							aaa[i]=value;
+						}
+						aaa[empTable.Columns.Count-1]=stat;
+						// Existing rows with the same name, department and codes are marked with a
+						// leading "_" under 增加 or 全信息. This lets the new row take the unmarked
+						// name.
+						drs=empTable.Select("emp_name='"+empName.Replace("'","''")+"' and dept_id="+dr["dept_id"]+" and efc02='"+dr["efc02"]+"' and efc05='"+dr["efc05"]+"'");
+						if(drs.Length>0)
+							if(stat=="增加" || stat=="全信息")
+								for(int i=0;i<drs.Length;i++)
+								{
+									DataRow dd=drs[i];
+									dd["emp_name"]="_"+dd["emp_name"];
+								}
+
+
+						empTable.Rows.Add(aaa);
+					}
+					break;
+			}
+		}
+	}
+}
