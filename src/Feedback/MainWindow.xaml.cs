@@ -220,15 +220,15 @@ namespace Feedback
             });
 
             // Runs on the UI thread once the worker has finished, and swaps the form over to the
-            // completion view.
+            // completion view. If the worker threw, the error is shown instead of the zip name.
             bkw.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object o, RunWorkerCompletedEventArgs args) =>
             {
                 GatherProgressBar.Value = 100;
                 GatherProgressBar.Visibility = Visibility.Hidden;
                 FeedbackCancel.Visibility = Visibility.Hidden;
                 Introduction.Visibility = Visibility.Hidden;
-                FeedbackStatus.Text = zipFileName;
-                Completion.Visibility = Visibility.Visible;
+                FeedbackStatus.Text = args.Error == null ? zipFileName : "The feedback file could not be made: " + args.Error.Message;
+                Completion.Visibility = args.Error == null ? Visibility.Visible : Visibility.Hidden;
                 FeedbackDone.Visibility = Visibility.Visible;
             });
 
