@@ -36,6 +36,8 @@ namespace Salary.Feedback
 			}
 		}
 		private ArrayList _ErrorMessage=new ArrayList();
+		//本机版本不符合接受条件，快包未被接受
+		private bool versionRejected=false;
 		//自带解压路径
 		private string basePath = "";
 		//ExchangeConfig的实例，表示一个紧凑格式的Schema(Data Map)
@@ -124,6 +126,8 @@ namespace Salary.Feedback
 		public void Accept(Context context)
 		{
 			Accept(context,false);
+			if(versionRejected)
+				return;
 			//记录版本升级
 			String path = ApplicationConfiguration.ApplicationFilePath;
 			string dirPath=path+"\\Update";
@@ -172,7 +176,7 @@ namespace Salary.Feedback
 				String version=o.ToString().Trim();
 				if(version.Length>3)
 				{
-					if(version.Substring(10,version.Length-10)!="")
+					if(version.Length>10)
 						version=version.Substring(0,10);
 				}
 				else version="2.0";
@@ -187,6 +191,7 @@ namespace Salary.Feedback
 				if(!b)
 				{
 					_ErrorMessage.Add("接收时出现错误，具体原因：本机目前的版本不符合接受条件，至少要以下版本："+string.Join("，",_Comment.NeedVersions));
+					versionRejected=true;
 					return;
 				}
 			}
@@ -257,7 +262,7 @@ namespace Salary.Feedback
 					context.ExecuteNonQuery("delete from ApplicationParameter where parameter_name='版本'");
 					if(str.Length>3)
 					{
-						string appendStr=str.Substring(10,str.Length-10);
+						string appendStr=str.Length>10?str.Substring(10):"";
 						if(appendStr=="")
 							context.ExecuteNonQuery("insert into ApplicationParameter (parameter_name,parameter_value,parameter_datatype)values('版本','"+_Comment.Version.Trim().Replace("'","''")+"','c')");
 						else
@@ -352,6 +357,9 @@ namespace Salary.Feedback
 				if(string.Compare(dto.ConfigName,remove.ConfigName,true)==0 && string.Compare(dto.KeyValue,remove.KeyValue,true)==0)
 				{
 					Entites.RemoveAt(i);
+					foreach(ExchangeConfig.ExchangeEntityRow e in config.ExchangeEntity.Select(""))
+						if(string.Compare(e.Name,remove.ConfigName,true)==0 && string.Compare(e.KeyValue,remove.KeyValue,true)==0)
+							config.ExchangeEntity.Rows.Remove(e);
 					break;
 				}
 			}
@@ -461,8 +469,8 @@ namespace Salary.Feedback
 		{
 			string path=ElementAddtionalInfoPath(entity,infoName);
 			BinaryFormatter bf=new BinaryFormatter();
-			FileStream fs=new FileStream(path,FileMode.Open,FileAccess.Read);
-			return bf.Deserialize(fs);
+			using(FileStream fs=new FileStream(path,FileMode.Open,FileAccess.Read))
+				return bf.Deserialize(fs);
 		}
 		/// <summary>
 		/// 获得数据快包的注释信息
