@@ -25,6 +25,8 @@ namespace Salary.Feedback
 			{
 				///如果该表不存在，则建表，然后将在发送包里面的行加到数据表里面。
 				string newtable = "Enum_"+(string)table;
+				if(!System.Text.RegularExpressions.Regex.IsMatch(newtable,@"^\w+$"))
+					throw new ArgumentException("Enum table name is not a plain name: " + newtable);
 				DataSet dsEnum = new DataSet();
 				Context cont = context.Clone();
 				IDbCommand cmd = cont.GetCommand();
@@ -38,12 +40,20 @@ namespace Salary.Feedback
 				if(dtschema == null) 
 				{
 					cont.BeginTrans();
-					TableBuilder tb = new TableBuilder(newtable);
-					tb.AddColumn("Code",Salary.Common.Field.SupportedType.String,"50",true);
-					tb.AddColumn("Text",Salary.Common.Field.SupportedType.String,"50",true);
-					tb.AddColumn("Sort",Salary.Common.Field.SupportedType.Int,"9",true);
-					tb.BuildTable(cont);
-					cont.Commit();
+					try
+					{
+						TableBuilder tb = new TableBuilder(newtable);
+						tb.AddColumn("Code",Salary.Common.Field.SupportedType.String,"50",true);
+						tb.AddColumn("Text",Salary.Common.Field.SupportedType.String,"50",true);
+						tb.AddColumn("Sort",Salary.Common.Field.SupportedType.Int,"9",true);
+						tb.BuildTable(cont);
+						cont.Commit();
+					}
+					catch
+					{
+						cont.Rollback();
+						throw;
+					}
 				}
 				context.ExecuteNonQuery("delete from " + newtable);
 				foreach(DataRow dr in source.Tables[newtable].Rows) 

@@ -18,7 +18,7 @@ namespace Salary.Feedback
 				string s;
 				while ((s = sr.ReadLine()) != null)
 				{
-					sql += s ;
+					sql += s + "\n";
 					if(s.Trim().EndsWith(";")) 
 					{
 						sql = new Expression(sql).ToSql(context);
@@ -26,8 +26,8 @@ namespace Salary.Feedback
 						sql = "";
 					}
 				}
-				if(sql != "")
-					context.ExecuteNonQuery(sql);
+				if(sql.Trim() != "")
+					context.ExecuteNonQuery(new Expression(sql).ToSql(context));
 			}
 		}
 		public SQLExchangeEntity(Exchange _exchange, string name, string keyValue,string Display ) : base(_exchange, name, keyValue, Display){ }

@@ -55,11 +55,15 @@ namespace Salary.Feedback
 		public void AddFolder(string path,string[] patterns,Fetch.Common.NameValueCollection nvc)
 		{
 			string[] dirs = Directory.GetDirectories(path);
+			System.Collections.Specialized.StringCollection listed = new System.Collections.Specialized.StringCollection();
 			for(int i=0;i<patterns.Length;i++)
 			{
 				string[] files = Directory.GetFiles(path,patterns[i]);
 				foreach(string file in files)
 				{
+					if(listed.Contains(file))
+						continue;
+					listed.Add(file);
 					string entityname = file.Replace(webPath + @"\","");
 					Fetch.Common.NameValue nv = new Fetch.Common.NameValue(entityname,entityname);
 					nvc.Add(nv);			

@@ -55,7 +55,11 @@ namespace Salary.Feedback.DataAccess
 			TableBuilder tb = new TableBuilder(tableName);
 			for(int i=0;i<xac.Count;i++)
 				{
-					tb.AddColumn(xac[i].Name ,SupportedType.String,"20",true);
+					// Each column is as wide as the longest value of that attribute position.
+					int len=1;
+					foreach(XmlNode node in xml.FirstChild.ChildNodes)
+						len=Math.Max(len,node.Attributes[i].Value.Length);
+					tb.AddColumn(xac[i].Name ,SupportedType.String,len.ToString(),true);
 				}
 			tb.BuildTable(context);
 		}
