@@ -53,7 +53,7 @@ namespace Feedback
 					keys = "emp_id";
 					break;
 				case "department":
-					tabs = new string[]{"departmentfix","deparmentunfix"};
+					tabs = new string[]{"departmentfix","departmentunfix"};
 					keys = "dept_id";
 					break;
 				case "section":
@@ -80,7 +80,8 @@ namespace Feedback
 				{
 					#region 关系查询子句
 					TableClause  tc = new TableClause();
-					tc.AddTable(keys);
+					// The target table is named through its key columns, e.g. "section.dept_id,section.sec_id".
+					tc.AddTable(targettabs[i]+"."+keys.Replace(",",","+targettabs[i]+"."));
 					WhereBuilder wb = new WhereBuilder();
 					foreach(string str in keys.Split(','))
 					{

@@ -59,7 +59,7 @@ namespace Feedback
 						
 							}
 							break;
-						case "deparment":
+						case "department":
 							foreach(DataRow dr in receivedata)
 							{
 						
