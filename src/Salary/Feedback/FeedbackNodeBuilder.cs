@@ -121,7 +121,7 @@ namespace Salary.Feedback
 				if(info.AddtionalCondition!=null)
 					where.AddAnd(info.AddtionalCondition.Exp);
 				where.AddAnd(framenode.Condition);
-				info.AddtionalCondition.Exp=where.ToString();
+				info.AddtionalCondition=new Salary.Common.Expression.Expression(where.ToString());
 			}
 
 			DateTime CurrentDate = Salary.Common.Time.TimeController.CurrentDate(context);
@@ -183,7 +183,7 @@ namespace Salary.Feedback
 				if(deco)
 					bCanAdd=(implement_date<=CurrentDate && disable_date>=CurrentDate);
 				else					
-					bCanAdd=(implement_date>LastFeedbackTime.AddDays(1) && implement_date<=CurrentDate)||(disable_date>=LastFeedbackTime.AddDays(1) && disable_date<CurrentDate);
+					bCanAdd=(implement_date>=LastFeedbackTime.AddDays(1) && implement_date<=CurrentDate)||(disable_date>=LastFeedbackTime.AddDays(1) && disable_date<CurrentDate);
 				
 				if(bCanAdd)
 					dataTable.Rows.Add(dr);
@@ -227,7 +227,7 @@ namespace Salary.Feedback
 				if(info.AddtionalCondition!=null)
 					where.AddAnd(info.AddtionalCondition.Exp);
 				where.AddAnd(framenode.Condition);
-				info.AddtionalCondition.Exp=where.ToString();
+				info.AddtionalCondition=new Salary.Common.Expression.Expression(where.ToString());
 			}
 
 			string fields="";
@@ -308,7 +308,7 @@ namespace Salary.Feedback
 				if(info.AddtionalCondition!=null)
 					where.AddAnd(info.AddtionalCondition.Exp);
 				where.AddAnd(framenode.Condition);
-				info.AddtionalCondition.Exp=where.ToString();
+				info.AddtionalCondition=new Salary.Common.Expression.Expression(where.ToString());
 			}
 			if(objectname=="employee"||objectname=="department"||objectname=="section")
 			{
@@ -405,7 +405,7 @@ namespace Salary.Feedback
 				if(comparer1Info.AddtionalCondition!=null)
 					where.AddAnd(comparer1Info.AddtionalCondition.Exp);
 				where.AddAnd(framenode.Condition);
-				comparer1Info.AddtionalCondition.Exp=where.ToString();
+				comparer1Info.AddtionalCondition=new Salary.Common.Expression.Expression(where.ToString());
 			}
 			if(objectname=="employee"||objectname=="department"||objectname=="section")
 			{
