@@ -94,13 +94,13 @@ namespace Salary.Feedback
 			// own query result.
 			foreach(string f in deptFields)
 			{
-				if(secselect.IndexOf(f)<0)
+				if((","+secselect+",").IndexOf(","+f+",")<0)
 					secselect+=","+f;
-				if(empselect.IndexOf(f)<0)
+				if((","+empselect+",").IndexOf(","+f+",")<0)
 					empselect+=","+f;
 			}
 			foreach(string f in secFields)
-				if(empselect.IndexOf(f)<0)
+				if((","+empselect+",").IndexOf(","+f+",")<0)
 					empselect+=","+f;
 		}
 		private string deptselect=" ";
@@ -204,16 +204,17 @@ namespace Salary.Feedback
 			{
 				case "department":
 					DataTable deptTable=baseinfo.Tables["DeptInfo"];
-					foreach(DataRow dr in res.Tables[0].Rows)
+					// Rows are read oldest first and an existing department row is replaced, so
+					// the newest version of a dept_id is the one kept.
+					for(int r=res.Tables[0].Rows.Count-1;r>=0;r--)
 					{
-						// An existing department row is replaced, so the last result row read for
-						// a dept_id is the one kept.
+						DataRow dr=res.Tables[0].Rows[r];
 						DataRow[] drs=deptTable.Select("dept_id="+dr["dept_id"]);
 						if(drs.Length>0)
 							deptTable.Rows.Remove(drs[0]);
 						object[] aa=new object[deptTable.Columns.Count];
 						for(int i=0;i<deptTable.Columns.Count-1;i++)
-							if(deptTable.Columns[i].ColumnName=="dud02")
+							if(deptTable.Columns[i].ColumnName==LastFeedbackTimeDataField)
 								aa[i]=DataTime;
 							else
 								aa[i]=dr[deptTable.Columns[i].ColumnName];
@@ -302,7 +303,7 @@ namespace Salary.Feedback
 						aaa[empTable.Columns.Count-1]=stat;
 						// Existing rows with the same name, department and codes are marked with a
 						// leading "_" under 增加 or 全信息. This lets the new row take the unmarked
-						// name.
+						// name. Under any other status the new row is marked instead.
 						drs=empTable.Select("emp_name='"+empName.Replace("'","''")+"' and dept_id="+dr["dept_id"]+" and efc02='"+dr["efc02"]+"' and efc05='"+dr["efc05"]+"'");
 						if(drs.Length>0)
 							if(stat=="增加" || stat=="全信息")
@@ -311,6 +312,8 @@ namespace Salary.Feedback
 									DataRow dd=drs[i];
 									dd["emp_name"]="_"+dd["emp_name"];
 								}
+							else
+								aaa[empTable.Columns["emp_name"].Ordinal]="_"+empName;
 
 
 						empTable.Rows.Add(aaa);
