@@ -58,15 +58,14 @@ namespace Salary.Feedback
             // phases work with the shifted date.
             if (back)
             {
-                string deptID = "";
-                // Builds a comma list of dept_id_match values, e.g. 12,0,37; unmatched departments
-                // appear as 0. An empty Dept table leaves the list empty and the SQL "in ()"
-                // fails.
+                string deptID = "0";
+                // Builds a comma list of dept_id_match values after a leading 0, e.g. 0,12,0,37;
+                // unmatched departments appear as 0, and the leading 0 keeps the list well formed
+                // when the Dept table is empty.
                 for (int i = 0; i < match.Tables["Dept"].Rows.Count; i++)
                 {
                     int deptIDmatch = (int)match.Tables["Dept"].Rows[i]["dept_id_match"];
-                    if (i > 0)
-                        deptID += ",";
+                    deptID += ",";
                     deptID += deptIDmatch;
                 }
                 string DBcurdate = context.db.DBString(Salary.Common.Time.TimeController.CurrentDate(context));
@@ -75,6 +74,10 @@ namespace Salary.Feedback
                     + DBcurdate
                     + " and departmentunfix.implement_date<=" + DBcurdate + " and departmentunfix.disable_date>=" + DBcurdate+" and dud03 is not null";
                 context.ExecuteNonQuery(sqlstr);
+                // The shift is committed on its own, so that after a failure below the failed
+                // phase can be rolled back and the shift still be reversed.
+                context.Commit();
+                context.BeginTrans();
             }
             if (!CheckMode)
                 BackgroundTaskContainer.SetMessage(_BackgroundTaskID, "开始导入...");
@@ -108,16 +111,31 @@ namespace Salary.Feedback
                     context.Commit();
                     context.BeginTrans();
                 }
-                // Reverses the one-day shift applied at the start of an undo; it runs only if
-                // every phase above succeeded, so a failure leaves dud03 shifted by one day.
+            }
+            catch (Exception e)
+            {
+                // The failed phase is rolled back before finally reverses the shift of an undo.
                 if (back)
                 {
-                    string deptID = "";
+                    context.Rollback();
+                    context.BeginTrans();
+                }
+                // The message is empty; the cause is kept as the inner exception.
+                throw new Exception("", e);
+            }
+            finally 
+            {
+               // The Access connection is closed on both success and failure.
+               feedback.FeedbackData.AccessCon.Close();
+                // Reverses the one-day shift applied at the start of an undo, after a failure
+                // too, so dud03 is never left shifted by one day.
+                if (back)
+                {
+                    string deptID = "0";
                     for (int i = 0; i < match.Tables["Dept"].Rows.Count; i++)
                     {
                         int deptIDmatch = (int)match.Tables["Dept"].Rows[i]["dept_id_match"];
-                        if (i > 0)
-                            deptID += ",";
+                        deptID += ",";
                         deptID += deptIDmatch;
                     }
                     string DBcurdate = context.db.DBString(Salary.Common.Time.TimeController.CurrentDate(context));
@@ -129,16 +147,6 @@ namespace Salary.Feedback
                     context.Commit();
                     context.BeginTrans();
                 }
-            }
-            catch (Exception e)
-            {
-                // The message is empty; the cause is kept as the inner exception.
-                throw new Exception("", e);
-            }
-            finally 
-            {
-               // The Access connection is closed on both success and failure.
-               feedback.FeedbackData.AccessCon.Close();
             }
         }
 
@@ -260,7 +268,8 @@ namespace Salary.Feedback
                     drs[i]["dept_id_match"] = deptid;
                     drs[i]["sec_id_match"] = sec.IDS[0];
                 }
-                if (count == 100)
+                // A skipped section leaves the count unchecked, so it may have passed 100.
+                if (count >= 100)
                 {
                     count = 0;
                     BackgroundTaskContainer.SetMessage(_BackgroundTaskID, string.Format(info, count1));
@@ -341,7 +350,7 @@ namespace Salary.Feedback
                     drs[i]["emp_id_match"] = emp.IDS[0];
                     count1++;
                 }
-                if (count == 100)
+                if (count >= 100)
                 {
                     count = 0;
                     BackgroundTaskContainer.SetMessage(_BackgroundTaskID, string.Format(info, count1));
@@ -618,10 +627,9 @@ namespace Salary.Feedback
                         r.ItemArray = _o1;
                         for (int i = 0; i < key_names.Length; i++)
                             r[key_names[i]] =(int) rels[0][key_names[i] + "_match"];
-                        dt_.Rows.Add(r);
 
-                        // The row has already been added to dt_, so when no unit or section match
-                        // is found it is imported with its source ids.
+                        // The row is added to dt_ only after its unit and section are mapped, so
+                        // a row whose unit or section has no match is not imported.
                         if (_flag)
                         {
                             int _deptid = (int)r["dept_id"];
@@ -643,6 +651,7 @@ namespace Salary.Feedback
                                 r["sec_id"] = _secid;
                             }
                         }
+                        dt_.Rows.Add(r);
 
 
                     }
@@ -725,8 +734,8 @@ namespace Salary.Feedback
                      if ((string)rows[i]["stat"] == "全信息" || (string)rows[i]["stat"] == "增加") 
                         newFlag = true;
 
-                    // The node rows are re-keyed in memory to the matched employee id before they
-                    // are written.
+                    // The node rows are re-keyed in memory to the matched employee id while they
+                    // are written, and get their source id back afterwards.
                     myDr = data.GetNodeData(node.FrameNode.Name, "emp_id=" + id + " and state="+state, "sort_index,implement_date");
 
                     for (int j = 0; j < myDr.Length; j++)
@@ -799,9 +808,12 @@ namespace Salary.Feedback
                                 }
                                 else
                                  ep.Delete(ep.getSortIndex(myDr[j]));
-                            // This path saves even in check mode; only the undo path below sends
-                            // check mode to AppendExeInfo.
-                            ep.SaveDirect(context);
+                            // As on the undo path below, check mode only appends the execution
+                            // info instead of saving.
+                            if(!CheckMode)
+                                ep.SaveDirect(context);
+                            else
+                                ep.AppendExeInfo();
                         }
                     }
                     else
@@ -829,6 +841,9 @@ namespace Salary.Feedback
                         else
                               ep.AppendExeInfo();
                     }
+                    // Otherwise a later employee whose source id is id1 would pick these rows up.
+                    for (int j = 0; j < myDr.Length; j++)
+                        myDr[j]["emp_id"] = id;
                 }
             }
             return ;
