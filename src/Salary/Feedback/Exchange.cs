@@ -473,6 +473,16 @@ namespace Salary.Feedback
 				return bf.Deserialize(fs);
 		}
 		/// <summary>
+		/// 接收时检查数据项目的目标路径在其目录之内
+		/// </summary>
+		internal static void EnsureUnderFolder(string basePath, string path)
+		{
+			string root = Path.GetFullPath(basePath + @"\");
+			string full = Path.GetFullPath(path);
+			if(!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+				throw new ArgumentException("Entity path is outside of its folder: " + path);
+		}
+		/// <summary>
 		/// 获得数据快包的注释信息
 		/// </summary>
 		/// <returns></returns>
@@ -602,6 +612,7 @@ namespace Salary.Feedback
 		public virtual void AcceptElement(Context context)
 		{
 			string fileName=ApplicationConfiguration.GetResourceFileName(ResourceName+"\\"+EntityName+"."+ResourceTag);
+			Exchange.EnsureUnderFolder(ApplicationConfiguration.GetResourceFileName(ResourceName),fileName);
 			//将快包中相应路径中的资源文件还原成文件
 			GetElementFromBag(this,fileName);
 		}

@@ -63,17 +63,9 @@ namespace Salary.Feedback
 		/// </summary>
 		public void AcceptElement(Context context)
 		{
-			EnsureUnderFolder(reportPath, reportPath+"\\"+entityName);
+			Exchange.EnsureUnderFolder(reportPath, reportPath+"\\"+entityName);
 			GetElementFromBag(this,".xml");
 			GetElementFromBag(this,".xls");
-		}
-
-		private void EnsureUnderFolder(string basePath, string path)
-		{
-			string root = Path.GetFullPath(basePath + @"\");
-			string full = Path.GetFullPath(path);
-			if(!full.StartsWith(root, System.StringComparison.OrdinalIgnoreCase))
-				throw new System.ArgumentException("Entity path is outside of the report folder: " + entityName);
 		}
 
 		public void PutEntityToBag(IExchangerEntity entity,string tag)
