@@ -122,22 +122,22 @@ namespace Salary.Feedback
 		/// </summary>
 		public void AddEmp(DateTime DataTime,int[] ObjIDs,string stat,RuntimeInfo info)
 		{
-			DataTable ti=baseinfo.Tables["EmpInfo"];
-			ArrayList ll=new ArrayList();
+			DataTable empTable=baseinfo.Tables["EmpInfo"];
+			ArrayList newIDs=new ArrayList();
 			for(int i=0;i<ObjIDs.Length;i++)
-				if(ti.Select("emp_id="+ObjIDs[i]).Length==0)
+				if(empTable.Select("emp_id="+ObjIDs[i]).Length==0)
 				{
-					ll.Add(ObjIDs[i]);
+					newIDs.Add(ObjIDs[i]);
 			
-					if(ll.Count==300)
+					if(newIDs.Count==300)
 					{
-						Add(DataTime,"employee",(int[])ll.ToArray(typeof(int)),stat,info);
-						ll.Clear();
+						Add(DataTime,"employee",(int[])newIDs.ToArray(typeof(int)),stat,info);
+						newIDs.Clear();
 					}
 				}
-			if(ll.Count>0)
+			if(newIDs.Count>0)
 			{
-				Add(DataTime,"employee",(int[])ll.ToArray(typeof(int)),stat,info);
+				Add(DataTime,"employee",(int[])newIDs.ToArray(typeof(int)),stat,info);
 			}
 		}
 		private string empselect=" ";
@@ -198,7 +198,7 @@ namespace Salary.Feedback
 			DataSet res=new DataSet();
 			IDbCommand cmd=context.GetCommand();
 			cmd.CommandText=sqlString;
-			int resValue=context.db.Fill(cmd,res);
+			context.db.Fill(cmd,res);
 
 			switch(ObjType)
 			{
@@ -212,14 +212,14 @@ namespace Salary.Feedback
 						DataRow[] drs=deptTable.Select("dept_id="+dr["dept_id"]);
 						if(drs.Length>0)
 							deptTable.Rows.Remove(drs[0]);
-						object[] aa=new object[deptTable.Columns.Count];
+						object[] values=new object[deptTable.Columns.Count];
 						for(int i=0;i<deptTable.Columns.Count-1;i++)
 							if(deptTable.Columns[i].ColumnName==LastFeedbackTimeDataField)
-								aa[i]=DataTime;
+								values[i]=DataTime;
 							else
-								aa[i]=dr[deptTable.Columns[i].ColumnName];
-						aa[deptTable.Columns.Count-1]=stat;
-						deptTable.Rows.Add(aa);
+								values[i]=dr[deptTable.Columns[i].ColumnName];
+						values[deptTable.Columns.Count-1]=stat;
+						deptTable.Rows.Add(values);
 					}
 					break;
 				case "section":
@@ -231,24 +231,24 @@ namespace Salary.Feedback
 						DataRow[] drs=baseinfo.Tables["DeptInfo"].Select("dept_id="+dr["dept_id"]);
 						if(drs.Length==0)
 						{
-							object[] aa=new object[baseinfo.Tables["DeptInfo"].Columns.Count];
+							object[] deptValues=new object[baseinfo.Tables["DeptInfo"].Columns.Count];
 							for(int i=0;i<baseinfo.Tables["DeptInfo"].Columns.Count-1;i++)
 								if(baseinfo.Tables["DeptInfo"].Columns[i].ColumnName!=LastFeedbackTimeDataField)
-									aa[i]=dr[baseinfo.Tables["DeptInfo"].Columns[i].ColumnName];
+									deptValues[i]=dr[baseinfo.Tables["DeptInfo"].Columns[i].ColumnName];
 								else
-									aa[i]=DataTime;
-							aa[baseinfo.Tables["DeptInfo"].Columns.Count-1]="";
-							baseinfo.Tables["DeptInfo"].Rows.Add(aa);
+									deptValues[i]=DataTime;
+							deptValues[baseinfo.Tables["DeptInfo"].Columns.Count-1]="";
+							baseinfo.Tables["DeptInfo"].Rows.Add(deptValues);
 						}
 						// A section already present is kept as is. With newest-first order, this
 						// keeps the newest section row.
 						if(secTable.Select("sec_id="+dr["sec_id"]+" and dept_id ='"+dr["dept_id"]+"'").Length>0)
 							continue;
-						object[] aaa=new object[secTable.Columns.Count];
+						object[] values=new object[secTable.Columns.Count];
 						for(int i=0;i<secTable.Columns.Count-1;i++)
-							aaa[i]=dr[secTable.Columns[i].ColumnName];
-						aaa[secTable.Columns.Count-1]=stat;
-						secTable.Rows.Add(aaa);
+							values[i]=dr[secTable.Columns[i].ColumnName];
+						values[secTable.Columns.Count-1]=stat;
+						secTable.Rows.Add(values);
 					}
 					break;
 				case "employee":
@@ -258,23 +258,23 @@ namespace Salary.Feedback
 						DataRow[] drs=baseinfo.Tables["DeptInfo"].Select("dept_id="+dr["dept_id"]);
 						if(drs.Length==0)
 						{
-							object[] aa=new object[baseinfo.Tables["DeptInfo"].Columns.Count];
+							object[] deptValues=new object[baseinfo.Tables["DeptInfo"].Columns.Count];
 							for(int i=0;i<baseinfo.Tables["DeptInfo"].Columns.Count-1;i++)
 								if(baseinfo.Tables["DeptInfo"].Columns[i].ColumnName!=LastFeedbackTimeDataField)
-									aa[i]=dr[baseinfo.Tables["DeptInfo"].Columns[i].ColumnName];
+									deptValues[i]=dr[baseinfo.Tables["DeptInfo"].Columns[i].ColumnName];
 								else
-									aa[i]=DataTime;
-							aa[baseinfo.Tables["DeptInfo"].Columns.Count-1]="";
-							baseinfo.Tables["DeptInfo"].Rows.Add(aa);
+									deptValues[i]=DataTime;
+							deptValues[baseinfo.Tables["DeptInfo"].Columns.Count-1]="";
+							baseinfo.Tables["DeptInfo"].Rows.Add(deptValues);
 						}
 						drs=baseinfo.Tables["SecInfo"].Select("dept_id="+dr["dept_id"]+" and sec_id="+dr["sec_id"]);
 						if(drs.Length==0)
 						{
-							object[] aa=new object[baseinfo.Tables["SecInfo"].Columns.Count];
+							object[] secValues=new object[baseinfo.Tables["SecInfo"].Columns.Count];
 							for(int i=0;i<baseinfo.Tables["SecInfo"].Columns.Count-1;i++)
-								aa[i]=dr[baseinfo.Tables["SecInfo"].Columns[i].ColumnName];
-							aa[baseinfo.Tables["SecInfo"].Columns.Count-1]="";
-							baseinfo.Tables["SecInfo"].Rows.Add(aa);
+								secValues[i]=dr[baseinfo.Tables["SecInfo"].Columns[i].ColumnName];
+							secValues[baseinfo.Tables["SecInfo"].Columns.Count-1]="";
+							baseinfo.Tables["SecInfo"].Rows.Add(secValues);
 						}
 						// An employee already present keeps its row. Only the status is raised
 						// when the call is 增加 or 全信息.
@@ -285,7 +285,7 @@ namespace Salary.Feedback
 								drs[0][empTable.Columns.Count-1]=stat;
 							continue;
 						}
-						object[] aaa=new object[empTable.Columns.Count];
+						object[] values=new object[empTable.Columns.Count];
 						string empName="";
 						for(int i=0;i<empTable.Columns.Count-1;i++)
 						{
@@ -298,9 +298,9 @@ namespace Salary.Feedback
 								value=((string)value).Replace(" ","");
 								empName=value.ToString();
 							}
-							aaa[i]=value;
+							values[i]=value;
 						}
-						aaa[empTable.Columns.Count-1]=stat;
+						values[empTable.Columns.Count-1]=stat;
 						// Existing rows with the same name, department and codes are marked with a
 						// leading "_" under 增加 or 全信息. This lets the new row take the unmarked
 						// name. Under any other status the new row is marked instead.
@@ -308,15 +308,12 @@ namespace Salary.Feedback
 						if(drs.Length>0)
 							if(stat=="增加" || stat=="全信息")
 								for(int i=0;i<drs.Length;i++)
-								{
-									DataRow dd=drs[i];
-									dd["emp_name"]="_"+dd["emp_name"];
-								}
+									drs[i]["emp_name"]="_"+drs[i]["emp_name"];
 							else
-								aaa[empTable.Columns["emp_name"].Ordinal]="_"+empName;
+								values[empTable.Columns["emp_name"].Ordinal]="_"+empName;
 
 
-						empTable.Rows.Add(aaa);
+						empTable.Rows.Add(values);
 					}
 					break;
 			}

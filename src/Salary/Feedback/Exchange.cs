@@ -45,7 +45,7 @@ namespace Salary.Feedback
 		//数据快包文件名
 		internal string bagFile;
 		//数据实体列表
-		private ArrayList Entites = new ArrayList();
+		private ArrayList Entities = new ArrayList();
 		//部分配置信息
 		System.Collections.Specialized.NameValueCollection nvc = new System.Collections.Specialized.NameValueCollection();
 		public System.Guid bktaskId = System.Guid.Empty;
@@ -54,7 +54,7 @@ namespace Salary.Feedback
 		{
 			get
 			{
-				return (DTOEntity[])Entites.ToArray(typeof(DTOEntity));
+				return (DTOEntity[])Entities.ToArray(typeof(DTOEntity));
 			}
 		}
 		private Exchange()
@@ -76,13 +76,13 @@ namespace Salary.Feedback
 			//读取数据Shema，可编辑
 			config=new ExchangeConfig();
 			config.ReadXml(tagFile);
-			AfertRead();
+			AfterRead();
 			_Comment=GetComment();
 		}
 		/// <summary>
 		/// 读取ExchangeConfig中的类型定义和数据实体列表
 		/// </summary>
-		private void AfertRead()
+		private void AfterRead()
 		{
 			for(int i=0;i<config.ElementClass.Rows.Count;i++)
 			{
@@ -96,7 +96,7 @@ namespace Salary.Feedback
 				dto.ConfigName=e.Name;
 				dto.Display=e.Display;
 				dto.index=e.index;
-				Entites.Add(dto);
+				Entities.Add(dto);
 			}
 		}
 		
@@ -115,7 +115,7 @@ namespace Salary.Feedback
 			if(File.Exists(fileName))
 			{
 				exc.config.ReadXml(fileName);
-				exc.AfertRead();
+				exc.AfterRead();
 			}
 			return exc;
 		}
@@ -203,9 +203,9 @@ namespace Salary.Feedback
 			if(noSys==false)
 			{
 				ObjectTypeSettings os=new ObjectTypeSettings(nvc,"系统");
-				for(int i=0;i<Entites.Count;i++)
+				for(int i=0;i<Entities.Count;i++)
 				{
-					DTOEntity dto=(DTOEntity)Entites[i];
+					DTOEntity dto=(DTOEntity)Entities[i];
 					ExchangeConfig.ConfigElementRow element=(ExchangeConfig.ConfigElementRow)config.ConfigElement.Select("Name='"+dto.ConfigName+"'")[0];
 					if(element.ClassName=="系统")
 					{
@@ -231,9 +231,9 @@ namespace Salary.Feedback
 			}
 			else
 			{
-				for(int i=0;i<Entites.Count;i++)
+				for(int i=0;i<Entities.Count;i++)
 				{
-					DTOEntity dto=(DTOEntity)Entites[i];
+					DTOEntity dto=(DTOEntity)Entities[i];
 					try
 					{
 						ExchangeConfig.ConfigElementRow element=(ExchangeConfig.ConfigElementRow)config.ConfigElement.Select("Name='"+dto.ConfigName+"'")[0];
@@ -285,9 +285,9 @@ namespace Salary.Feedback
 		/// <param name="context"></param>
 		public void Generate(Context context)
 		{
-			for(int i=0;i<Entites.Count;i++)
+			for(int i=0;i<Entities.Count;i++)
 			{
-				DTOEntity dto=(DTOEntity)Entites[i];
+				DTOEntity dto=(DTOEntity)Entities[i];
 				try
 				{
 					ExchangeConfig.ConfigElementRow element=(ExchangeConfig.ConfigElementRow)config.ConfigElement.Select("Name='"+dto.ConfigName+"'")[0];
@@ -325,9 +325,9 @@ namespace Salary.Feedback
 			dto.ConfigName=configName;
 			dto.KeyValue=keyValue;
 			dto.Display=display;
-			for(int i=0;i<Entites.Count;i++)
+			for(int i=0;i<Entities.Count;i++)
 			{
-				DTOEntity entity=(DTOEntity) Entites[i];
+				DTOEntity entity=(DTOEntity) Entities[i];
 				if(string.Compare(entity.ConfigName,dto.ConfigName,true)==0 && string.Compare(entity.KeyValue,dto.KeyValue,true)==0)
 				{
 					entity.Display=display;
@@ -338,7 +338,7 @@ namespace Salary.Feedback
 			//计算在列表中的位置
             index ++;
 			dto.index=index;
-			Entites.Add(dto);
+			Entities.Add(dto);
 			config.ExchangeEntity.AddExchangeEntityRow(configName,keyValue,display,index);
 		}
 		/// <summary>
@@ -351,12 +351,12 @@ namespace Salary.Feedback
 			DTOEntity remove=new DTOEntity();
 			remove.ConfigName=configName;
 			remove.KeyValue=keyValue;
-			for(int i=0;i<Entites.Count;i++)
+			for(int i=0;i<Entities.Count;i++)
 			{
-				DTOEntity dto=(DTOEntity) Entites[i];
+				DTOEntity dto=(DTOEntity) Entities[i];
 				if(string.Compare(dto.ConfigName,remove.ConfigName,true)==0 && string.Compare(dto.KeyValue,remove.KeyValue,true)==0)
 				{
-					Entites.RemoveAt(i);
+					Entities.RemoveAt(i);
 					foreach(ExchangeConfig.ExchangeEntityRow e in config.ExchangeEntity.Select(""))
 						if(string.Compare(e.Name,remove.ConfigName,true)==0 && string.Compare(e.KeyValue,remove.KeyValue,true)==0)
 							config.ExchangeEntity.Rows.Remove(e);

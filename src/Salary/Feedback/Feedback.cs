@@ -281,7 +281,7 @@ namespace Salary.Feedback
 						for(int j=0;j<table.Rows.Count;j++)
 							p[j] = int.Parse(table.Rows[j]["dept_id"].ToString());
 						//数据必须在添加前记录
-						if(node.FbNoderBuilder is FeedbackNodeInsertBuilder ||node.FbNoderBuilder is FeedbackNodeFullBuilder)
+						if(node.FbNodeBuilder is FeedbackNodeInsertBuilder ||node.FbNodeBuilder is FeedbackNodeFullBuilder)
 							baseinfoBuilder.AddDept(TimeController.CurrentDate(context).Date,p,node.FrameNode.Type,lastInfo);
 						else
 							baseinfoBuilder.AddDept(time,p,node.FrameNode.Type,lastInfo);
@@ -300,7 +300,7 @@ namespace Salary.Feedback
 							BackgroundTaskContainer.SetMessage(BtaskId,"正在生成"+node.FrameNode.Name);
 						for(int j=0;j<table.Rows.Count;j++)
 							p[j] = int.Parse(table.Rows[j]["dept_id"].ToString())*1000+int.Parse(table.Rows[j]["sec_id"].ToString());
-						if(node.FbNoderBuilder is FeedbackNodeInsertBuilder ||node.FbNoderBuilder is FeedbackNodeFullBuilder)
+						if(node.FbNodeBuilder is FeedbackNodeInsertBuilder ||node.FbNodeBuilder is FeedbackNodeFullBuilder)
 							baseinfoBuilder.AddSec(TimeController.CurrentDate(context).Date,p,node.FrameNode.Type,lastInfo);
 						else
 							baseinfoBuilder.AddSec(time,p,node.FrameNode.Type,lastInfo);
@@ -330,7 +330,7 @@ namespace Salary.Feedback
 							for(int j=0;j<table.Rows.Count;j++)
 								p[j] = int.Parse(table.Rows[j]["emp_id"].ToString());
 
-							if(node1.FbNoderBuilder is FeedbackNodeInsertBuilder ||node1.FbNoderBuilder is FeedbackNodeFullBuilder)
+							if(node1.FbNodeBuilder is FeedbackNodeInsertBuilder ||node1.FbNodeBuilder is FeedbackNodeFullBuilder)
 								baseinfoBuilder.AddEmp(TimeController.CurrentDate(context).Date,p,node1.FrameNode.Type,lastInfo);
 							else
 								baseinfoBuilder.AddEmp(time,p,node1.FrameNode.Type,lastInfo);

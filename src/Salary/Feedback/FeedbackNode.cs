@@ -32,7 +32,7 @@ namespace Salary.Feedback
 
 		public int nodeCount=-1;
 
-		internal FeedbackNodeBuilder FbNoderBuilder
+		internal FeedbackNodeBuilder FbNodeBuilder
 		{
 			get{return fnb;}
 		}

@@ -148,7 +148,7 @@ namespace Salary.Feedback
 			sql = sql.Replace("$WorkingDate",context.db.DBString(Salary.Common.Time.TimeController.CurrentDate(context)));
 			context.ExecuteReader(sql);			
 			int lastid=0;
-			bool deco=false;
+			bool newFlag=false;
 
 			while(context.Reader.Read())
 			{						
@@ -166,7 +166,7 @@ namespace Salary.Feedback
 				if(lastid==0||lastid!=emp_id)
 				{
 					lastid=emp_id;					
-					deco=false;
+					newFlag=false;
 					// EmpInfo must be set before Build is called. Only the first matching row's
 					// stat is used, and an employee missing from EmpInfo is treated as not added.
 					DataRow[] empdrs=EmpInfo.Select("emp_id="+emp_id);
@@ -174,13 +174,13 @@ namespace Salary.Feedback
 					{
 						string stat=(string) empdrs[0]["stat"];
 						if(stat=="增加" || stat=="全信息")
-							 deco=true;						 
+							 newFlag=true;						 
 					}
 				}
 
 				bool bCanAdd=false;
 				
-				if(deco)
+				if(newFlag)
 					bCanAdd=(implement_date<=CurrentDate && disable_date>=CurrentDate);
 				else					
 					bCanAdd=(implement_date>=LastFeedbackTime.AddDays(1) && implement_date<=CurrentDate)||(disable_date>=LastFeedbackTime.AddDays(1) && disable_date<CurrentDate);

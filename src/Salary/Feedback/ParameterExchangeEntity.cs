@@ -43,7 +43,7 @@ namespace Salary.Feedback
 		{
 			object o;
 			DataTable dt=source.Tables[this.MasterTable];
-			DataTable dtInsatance = source.Tables["ParameterInstance"];
+			DataTable dtInstance = source.Tables["ParameterInstance"];
 			//建立参数
 			Parameter father = new Parameter(int.Parse(this.KeyValue),"");
 
@@ -68,9 +68,9 @@ namespace Salary.Feedback
 			//参数当前值传递
 			Context cxt = context.Clone();
 			StringDictionary sd = new StringDictionary();
-			for(int i = 0;i < dtInsatance.Rows.Count ;i++)
+			for(int i = 0;i < dtInstance.Rows.Count ;i++)
 			{
-				string tblName = (string)dtInsatance.Rows[i]["instance_table"];
+				string tblName = (string)dtInstance.Rows[i]["instance_table"];
 				if(!sd.ContainsKey(tblName)) sd.Add(tblName,tblName);
 			}
 			ParameterInstance pin = new ParameterInstance();

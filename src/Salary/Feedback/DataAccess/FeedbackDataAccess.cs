@@ -30,16 +30,16 @@ namespace Salary.Feedback.DataAccess
 			this.frame = frame;
 		}
 		/// <summary>
-		/// vali returns true for every document, so Read never throws here.
+		/// Validate returns true for every document, so Read never throws here.
 		/// </summary>
 		public void Read(XmlDocument xmldoc)
 		{
-			if(vali(xmldoc))
+			if(Validate(xmldoc))
 				this.xmldoc = xmldoc;
 			else
 				throw new Exception("指定文档不是  报批数据");
 		}
-		private bool vali(XmlDocument xmldoc)
+		private bool Validate(XmlDocument xmldoc)
 		{
 			return true;
 		}
