@@ -67,7 +67,7 @@ namespace Salary.Feedback
 							// A section ObjectID packs department and section together. For
 							// example, 1203007 / 10000 = 120 (department) and 1203007 - 1200000 =
 							// 3007 (section).
-							int dep = int.Parse((ObjectID/10000).ToString());
+							int dep = ObjectID/10000;
 							Section sec = new Section(dep,(ObjectID - dep*10000));
 							sec.SetEnv(context,new TimeScope(context));
 							sec.BeginUpdate();
@@ -104,7 +104,7 @@ namespace Salary.Feedback
 							receivedata["mark"] = context.Logon["DefaultDepartment"];
 							return true;
 						case "section":
-							int dep = int.Parse((ObjectID/10000).ToString());
+							int dep = ObjectID/10000;
 							Section sec = new Section(dep,(ObjectID - dep*10000));
 							sec.SetEnv(context,new TimeScope(context));
 							sec.Delete();

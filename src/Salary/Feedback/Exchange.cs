@@ -389,8 +389,7 @@ namespace Salary.Feedback
 				string className=(string) rows[0]["ClassName"];
 				ObjectTypeSettings os=new ObjectTypeSettings(nvc,className);
 				IExchangerEntity entity=(IExchangerEntity) os.Create(this,elementName,null,null);
-				Fetch.Common.NameValueCollection c=entity.List(context);
-				return c;
+				return entity.List(context);
 			}
 			else
 				return null;
@@ -442,8 +441,7 @@ namespace Salary.Feedback
 		public string[] GetAdditionalFileFromBag(IExchangerEntity entity, string infoName)
 		{
 			string path=ElementAddtionalInfoPath(entity, infoName);
-			string[] files=Directory.GetFiles(path);
-			return files;
+			return Directory.GetFiles(path);
 		}
 		/// <summary>
 		/// 把一个对象作为数据项目的附加信息并序列化成一个文件。

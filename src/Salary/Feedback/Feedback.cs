@@ -6,7 +6,6 @@ using Salary.Common;
 using Salary.Common.Context;
 using Salary.DataAccess;
 using Salary.SystemFramework;
-using Salary.DataAccess;
 using Fetch.Common;
 using Salary.Common.Field;
 using Salary.Feedback.DataAccess;
@@ -89,8 +88,7 @@ namespace Salary.Feedback
 			for(int i = 0; i<rows.Length; i++)
 			{
 				FeedbackFrame.FeedbackNodeRow node = (FeedbackFrame.FeedbackNodeRow)rows[i];
-				FeedbackNode fn = new FeedbackNode(node);
-				rtn[i] = fn;
+				rtn[i] = new FeedbackNode(node);
 				
 			}
 			return rtn;
@@ -104,8 +102,7 @@ namespace Salary.Feedback
 			if(rows.Length == 1)
 			{
 				FeedbackFrame.FeedbackNodeRow node = (FeedbackFrame.FeedbackNodeRow)rows[0];
-				FeedbackNode fn = new FeedbackNode(node); 
-				return fn;
+				return new FeedbackNode(node);
 			}
 			else 
 				return null;
@@ -343,10 +340,6 @@ namespace Salary.Feedback
 					{
 						throw new Exception("",exc);
 					}
-					finally
-					{
-			
-					}
 				}
 			}
 			// Department, section and employee info is set once, after all time groups, so it
@@ -404,8 +397,8 @@ namespace Salary.Feedback
 		/// </summary>
 		private XmlNode GetNodeByFeedbackName(XmlDocument xmldoc, string name)
 		{
-			foreach(XmlNode node in (XmlNode)xmldoc)
-				if(name == ((XmlNode)node.Attributes["Name"]).Value)
+			foreach(XmlNode node in xmldoc)
+				if(name == node.Attributes["Name"].Value)
 					return node;
 			return null;
 		}

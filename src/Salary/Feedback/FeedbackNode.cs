@@ -77,8 +77,7 @@ namespace Salary.Feedback
 					break;
 			}
 			fnb.SetFrameNode(framenode);
-			DataTable dt=fnb.Build(context,info,LastFeedbackTime);
-			return dt;
+			return fnb.Build(context,info,LastFeedbackTime);
 		}
 	}
 }

@@ -58,9 +58,7 @@ namespace Salary.Feedback
 				Salary.Query.DataComparer comper = new Salary.Query.DataComparer(deco,srcdate,destdate,Salary.Common.Time.TimeController.CurrentDate(context).Date,info);
 				comper.Compare(context);
 
-				Salary.Query.QueryResultCollection queryresult = null;
-	
-				queryresult = comper.CompareResults;		
+				Salary.Query.QueryResultCollection queryresult = comper.CompareResults;
 				
 				// This builder reads result index 1 as the deleted records. An empty result gives
 				// null instead of an empty table.
@@ -348,8 +346,7 @@ namespace Salary.Feedback
 
 				int i = 0;
 	
-				Salary.Query.QueryResultCollection queryresult = null;	
-				queryresult = comper.CompareResults;
+				Salary.Query.QueryResultCollection queryresult = comper.CompareResults;
 				
 				// This builder reads result index 0 as the new records. The delete builder reads
 				// index 1 and the update builder reads index 2 as the differences.

@@ -275,8 +275,6 @@ namespace Salary.Feedback
                     BackgroundTaskContainer.SetMessage(_BackgroundTaskID, string.Format(info, count1));
                 }
             }
-            // This result is overwritten by the next line.
-            drs = match.Tables["Sec"].Select("sec_id_match=0");
             count = 0;
             count1 = 0;
             drs = match.Tables["Emp"].Select("emp_id_match=0");
@@ -623,8 +621,7 @@ namespace Salary.Feedback
                     if (rels.Length == 1)
                     {
                         DataRow r = dt_.NewRow();
-                        object[] _o1 = dr.ItemArray;
-                        r.ItemArray = _o1;
+                        r.ItemArray = dr.ItemArray;
                         for (int i = 0; i < key_names.Length; i++)
                             r[key_names[i]] =(int) rels[0][key_names[i] + "_match"];
 
@@ -670,7 +667,7 @@ namespace Salary.Feedback
            
             RuntimeInfo ri = new RuntimeInfo(context);
             ri.DeptID = 0;
-            ri.EC = (new EtypeSelection("*" + 0)).AllEtypes;
+            ri.EC = (new EtypeSelection("*0")).AllEtypes;
             ImportNormalExecutor ine = new ImportNormalExecutor(import, ri, ts, imatrix, eif.DocumentElement, update);
             ine.NeedCheck = false;
             // Any error message, or a failed batch run, is raised with the node name followed by
@@ -703,8 +700,7 @@ namespace Salary.Feedback
             if (back)
                 state = -1;
 
-            System.Data.DataTable dt=null;
-            dt = feedback.EmpInfo;
+            System.Data.DataTable dt = feedback.EmpInfo;
             string table_name = "Emp";
             Salary.DataConfig.Field.ExtTable et = new Salary.DataConfig.Field.ExtTable(node.FrameNode.Name, context);
 
@@ -846,7 +842,6 @@ namespace Salary.Feedback
                         myDr[j]["emp_id"] = id;
                 }
             }
-            return ;
         }
 
         #region IBackgroundTask 成员

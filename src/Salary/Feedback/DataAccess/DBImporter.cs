@@ -47,10 +47,9 @@ namespace Salary.Feedback.DataAccess
 	
 		private void CreateTempTable()
 		{
-		     Guid  g    =   System.Guid.NewGuid();
 		     // The "N" format gives 32 hex digits without hyphens, so each import gets its own
 		     // table name.
-		     tableName  =   "Temp"+g.ToString("N");
+		     tableName  =   "Temp"+Guid.NewGuid().ToString("N");
 		
 			TableBuilder tb = new TableBuilder(tableName);
 			for(int i=0;i<xac.Count;i++)
@@ -99,8 +98,7 @@ namespace Salary.Feedback.DataAccess
 				dadr.ItemArray = o;
 				this.DS.Tables[0].Rows.Add(dadr);
 			}
-			IDbConnection dc =context.Connection;
-			context.db.Update(dc,DS,context.Transaction);
+			context.db.Update(context.Connection,DS,context.Transaction);
 		}
 	}
 }
