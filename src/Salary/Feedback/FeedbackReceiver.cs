@@ -605,12 +605,12 @@ namespace Salary.Feedback
                 import.Items.Add(ii);
             }
 
-            System.Data.DataTable dt_ = dt_node.Clone();
-            bool _flag = false;
+            System.Data.DataTable dt_import = dt_node.Clone();
+            bool _mapDeptSec = false;
             // For an employee node with a dept_id column, the unit and section columns are also
             // mapped to matched ids.
             if (string.Compare(node.FrameNode.FeedbackObjectRow.ObjectName, "employee", true) == 0&&dt_node.Columns["dept_id"]!=null)
-                _flag = true;
+                _mapDeptSec = true;
             foreach (DataRow dr in _rows)
             {
                 for (int i = 0; i < key_names.Length; i++)
@@ -620,14 +620,14 @@ namespace Salary.Feedback
                     DataRow[] rels = match.Tables[table_name].Select("(" + string.Format(condition, keys) + ") and (" + condition1 + ")");
                     if (rels.Length == 1)
                     {
-                        DataRow r = dt_.NewRow();
+                        DataRow r = dt_import.NewRow();
                         r.ItemArray = dr.ItemArray;
                         for (int i = 0; i < key_names.Length; i++)
                             r[key_names[i]] =(int) rels[0][key_names[i] + "_match"];
 
-                        // The row is added to dt_ only after its unit and section are mapped, so
-                        // a row whose unit or section has no match is not imported.
-                        if (_flag)
+                        // The row is added to dt_import only after its unit and section are
+                        // mapped, so a row whose unit or section has no match is not imported.
+                        if (_mapDeptSec)
                         {
                             int _deptid = (int)r["dept_id"];
                             int _secid=0;
@@ -648,13 +648,13 @@ namespace Salary.Feedback
                                 r["sec_id"] = _secid;
                             }
                         }
-                        dt_.Rows.Add(r);
+                        dt_import.Rows.Add(r);
 
 
                     }
                 }
             }
-            if (dt_.Rows.Count == 0)
+            if (dt_import.Rows.Count == 0)
                 return;
             string _message = "";
             if (!CheckMode)
@@ -663,7 +663,7 @@ namespace Salary.Feedback
                 _message = "正在比较" + node.FrameNode.Name;
             BackgroundTaskContainer.SetMessage(_BackgroundTaskID, _message);
             import.Name = node.FrameNode.Name;
-            IMatrix imatrix = new Fetch.Common.DataTableToIMatrix(dt_);
+            IMatrix imatrix = new Fetch.Common.DataTableToIMatrix(dt_import);
            
             RuntimeInfo ri = new RuntimeInfo(context);
             ri.DeptID = 0;
@@ -743,22 +743,22 @@ namespace Salary.Feedback
                     if (myDr.Length == 0)
                         if (newFlag)
                         {
-                            bool _flag=false; 
+                            bool _inScope=false; 
                             for(int j=0;j<dutyperson.Length;j++)
                                 if (id1 == dutyperson[j][0])
                                 {
-                                    _flag = true;
+                                    _inScope = true;
                                     break;
                                 }
-                             if (!_flag)
+                             if (!_inScope)
                                       continue;
 
                             if (state == 1)
                             {
 
-                                DataRow[] tt = data.GetNodeData(node.FrameNode.Name, "emp_id=" + id + " and state = -1", "sort_index,implement_date");
+                                DataRow[] undoRows = data.GetNodeData(node.FrameNode.Name, "emp_id=" + id + " and state = -1", "sort_index,implement_date");
                                 
-                                if(tt.Length>0)
+                                if(undoRows.Length>0)
                                      continue;
                             }
                         }

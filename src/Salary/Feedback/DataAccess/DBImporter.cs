@@ -94,9 +94,9 @@ namespace Salary.Feedback.DataAccess
 					// its attributes in the first record's order.
 					o[i] = node.Attributes[i].Value;
 				}
-				DataRow dadr = this.DS.Tables[0].NewRow();
-				dadr.ItemArray = o;
-				this.DS.Tables[0].Rows.Add(dadr);
+				DataRow row = this.DS.Tables[0].NewRow();
+				row.ItemArray = o;
+				this.DS.Tables[0].Rows.Add(row);
 			}
 			context.db.Update(context.Connection,DS,context.Transaction);
 		}
