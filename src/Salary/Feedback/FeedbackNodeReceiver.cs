@@ -14,9 +14,11 @@ namespace Salary.Feedback
 	{
 		/// <summary>
 		/// 设置当前的FrameNode
-				void SetFrameNode(FeedbackFrame.FeedbackNodeRow framenode);
+		/// </summary>
+		void SetFrameNode(FeedbackFrame.FeedbackNodeRow framenode);
 		/// <summary>
 		/// 接受一个数据对象的回写XML，返回数据处理过的XML
-				XmlNode Receive(Context context,RuntimeInfo info,DataView receivedata);
+		/// </summary>
+		XmlNode Receive(Context context,RuntimeInfo info,DataView receivedata);
 	}
 }

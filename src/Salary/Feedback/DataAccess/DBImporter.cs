@@ -44,7 +44,7 @@ namespace Salary.Feedback.DataAccess
 		}
 		/// <summary>
 		/// 根据xml文档字段名称创建临时表
-	
+		/// </summary>
 		private void CreateTempTable()
 		{
 		     // The "N" format gives 32 hex digits without hyphens, so each import gets its own
@@ -65,7 +65,7 @@ namespace Salary.Feedback.DataAccess
 		/// <summary>
 		/// 根据xml文档建立空白DataSet对象，通过对DataSet的操作把数据更新
 		/// update到数据库里
-	
+		/// </summary>
 		private void BuildBlankDS()
 		{
 			DataSet ds = new DataSet();
@@ -81,7 +81,7 @@ namespace Salary.Feedback.DataAccess
 		
 		/// <summary>
 		/// 读取xml文件把数据数据添加到空白dataset上再更新到数据库里的对应表里
-	
+		/// </summary>
 		private void ReadXml()
 		{
 			object[] o = new object[xac.Count]  ;
