@@ -32,9 +32,8 @@ namespace Feedback
         {
             try
             {
-                foreach (var item in Directory.EnumerateFiles(pathName))
+                foreach (var filename in Directory.EnumerateFiles(pathName))
                 {
-                    var filename = item.ToString();
                     var basename = Path.GetFileNameWithoutExtension(filename);
                     bool pass = true;
                     // An empty fileNameSubString accepts every file. Otherwise the whole base name
@@ -69,11 +68,11 @@ namespace Feedback
             try
             {
                 var directory = new DirectoryInfo(pathName);
-                var myFile = (from f in directory.GetFiles()
-                              orderby f.CreationTime descending
-                              select f).ToArray();
+                var files = (from f in directory.GetFiles()
+                           orderby f.CreationTime descending
+                           select f).ToArray();
 
-                foreach (var item in myFile)
+                foreach (var item in files)
                 {
                     var filename = item.FullName;
                     bw.ReportProgress(-1, "Getting " + item.Name + " ...");
@@ -114,7 +113,6 @@ namespace Feedback
             // the UI changes.
             GatherInformation.IsEnabled = false;
             GatherProgressBar.Visibility = Visibility.Visible;
-            GatherInformation.Visibility = Visibility.Hidden;
             GatherInformation.Visibility = Visibility.Collapsed;
             FeedbackDescription.Visibility = Visibility.Hidden;
             
